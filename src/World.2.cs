@@ -1054,7 +1054,7 @@ namespace WormWorld
             if (command == "migration_outbox")
             {
                 var records = new List<Dictionary<string, object>>();
-                foreach (WorldMigrationOutbox item in MigrationOutbox) records.Add(MigrationPayload(item));
+                foreach (WorldMigrationOutbox pending in MigrationOutbox) records.Add(MigrationPayload(pending));
                 return new Dictionary<string, object> { { "ok", true }, { "migrations", records } };
             }
 
