@@ -644,7 +644,9 @@ namespace WormWorld
         void Relabel()
         {
             foreach (KeyValuePair<Control, string> caption in captions)
-                if (caption.Key != migrationPicker || migrationPicker.SelectedItem == null) caption.Key.Text = T(caption.Value);
+                if (caption.Key != migrationPicker || migrationPicker.SelectedItem == null)
+                    // Tabs, buttons and labels read '&' as a mnemonic prefix ("AI & memory").
+                    caption.Key.Text = caption.Key is Form ? T(caption.Value) : T(caption.Value).Replace("&", "&&");
         }
 
         // ----- «Установить» -----
@@ -748,7 +750,7 @@ namespace WormWorld
                     T("Курс Ө") + " " + world.TokenPrice.ToString("0.0000", CultureInfo.InvariantCulture) + " · Көмүскэл " +
                         society.KomuskelPrice.ToString("0.0000", CultureInfo.InvariantCulture), T("Всего: 1 000 000 000 харчы") });
                 var lines = new List<string>();
-                for (int i = Math.Max(0, world.Messages.Count - 8); i < world.Messages.Count; i++)
+                for (int i = world.Messages.Count - 1; i >= Math.Max(0, world.Messages.Count - 8); i--)
                 {
                     ChatMessage message = world.Messages[i];
                     lines.Add(message.Speaker + " [" + message.Language + (message.External ? " · " + message.Transport : "") + "]: " + message.Text);
