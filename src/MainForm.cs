@@ -716,7 +716,8 @@ namespace WormWorld
             {
                 World world = habitat.World; Society society = world.Society;
                 pauseButton.Text = T(world.Running ? "Пауза" : "Пуск");
-                Worm worm = world.Worms.Find(w => w.Id == SelectedId);
+                Worm worm = world.Worms.Find(w => w.Id == SelectedId) ?? (world.Worms.Count > 0 ? world.Worms[0] : null);
+                if (worm != null) SelectedId = worm.Id;
                 residentHeading.Text = T(worm != null && worm.Role == "psychologist" ? "ЖИТЕЛЬ · ПСИХОЛОГ" : "ЖИТЕЛЬ");
                 if (worm != null)
                 {
