@@ -700,13 +700,6 @@ namespace WormWorld
 
         static string Number(double value) { return value.ToString("0.##", CultureInfo.InvariantCulture); }
 
-        static bool SameWorld(string a, string b)
-        {
-            Guid ga, gb;
-            if (Guid.TryParse(a, out ga) && Guid.TryParse(b, out gb)) return ga == gb;
-            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-        }
-
         /// <summary>Rewrites every changing text from the world and the services.</summary>
         internal void UpdateView()
         {
@@ -734,7 +727,7 @@ namespace WormWorld
                     residentLines.Add(T(worm.Balance + " харчы") + " · Ө " + worm.Tokens + " · Көмүскэл " + worm.DefenseTokens);
                     residentLines.Add(T("Стресс") + " " + Number(worm.Stress));
                     residentLines.Add(T((worm.Controller == "agent" ? "Управление: ИИ-агент" : worm.Controller == "human" ? "Управление: человек" : "Автономный житель") +
-                        (SameWorld(worm.OriginWorldId, world.WorldId) ? "" : " · сосед")) + (worm.Controller == "agent" ? " · " + worm.AgentName : ""));
+                        (World.SameWorld(worm.OriginWorldId, world.WorldId) ? "" : " · сосед")) + (worm.Controller == "agent" ? " · " + worm.AgentName : ""));
                 }
                 resident.Text = string.Join(Environment.NewLine, residentLines);
                 fund.Text = string.Join(Environment.NewLine, new[] {

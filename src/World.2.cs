@@ -813,7 +813,7 @@ namespace WormWorld
             return Worms.Count + (MigrationOutbox == null ? 0 : MigrationOutbox.Count);
         }
 
-        private static bool SameWorld(string a, string b)
+        internal static bool SameWorld(string a, string b)
         {
             Guid ga, gb;
             // Two GUID strings in different formats ("N" and "D") count as the same world.
