@@ -672,7 +672,7 @@ namespace WormWorld
         void InstallClicked()
         {
             string target = InstallFolder, error = Install(target);
-            if (error != null) { MessageBox.Show(this, T("Установка: ") + error.Substring("Установка: ".Length), T("Установка не завершена")); return; }
+            if (error != null) { MessageBox.Show(this, T(error), T("Установка не завершена")); return; }
             MessageBox.Show(this, T("Установлено в:") + Environment.NewLine + target + Environment.NewLine + Environment.NewLine +
                 T("После закрытия этого сообщения откроется установленный мир."), T("Установлено"));
             try
