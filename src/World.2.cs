@@ -1856,6 +1856,7 @@ namespace WormWorld
             if (loaded.Worms[0].Tokens!=5 || loaded.Worms[0].House!=1 || loaded.Worms[0].Garden!=1) throw new Exception("Ошибка построек или обменника.");
             loaded.Validate();
             var mortal = new World();
+            mortal.random = new Random(1);
             mortal.Command("buy_token", new Dictionary<string, object>{{"wormId",1},{"amount",10}});
             Worm old = mortal.Worms[0];
             old.BornUtcTicks = DateTime.UtcNow.AddDays(-31).Ticks;
