@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Windows.Forms;
 using Xunit;
 
 namespace WormWorld.Tests
@@ -89,6 +90,18 @@ namespace WormWorld.Tests
                 Assert.Equal(200, Status(endpoint, token, false));
                 Assert.Equal(401, Status(endpoint, new string('x', 43), false));
                 Assert.Equal(403, Status(endpoint, token, true));
+            }
+        }
+
+        [Fact]
+        public void CopyButtonsPutTheAitalKeyAndTheCodexCommandOnTheClipboard()
+        {
+            using (var window = new TestWindow())
+            {
+                window.Click("Копировать ключ Aital");
+                Assert.Equal(File.ReadAllText(Path.Combine(window.Dir, "aital-api-token.txt")).Trim(), Clipboard.GetText());
+                window.Click("Копировать для Codex");
+                Assert.Equal("codex mcp add oydookh-worm -- " + Program.Executable + " --mcp --data-dir " + window.Dir, Clipboard.GetText());
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -83,12 +84,19 @@ namespace WormWorld.Tests
         }
 
         [Fact]
-        public void HouseButtonBuildsForTheSelectedWorm()
+        public void MapClickSelectsTheResidentAndHouseBuildsForIt()
         {
             using (var window = new TestWindow())
             {
+                Worm misha = window.Worm(2);
+                int cell = window.Form.Map.Width / World.GridSize;
+                var click = new MouseEventArgs(MouseButtons.Left, 1, misha.X * cell + cell / 2, misha.Y * cell + cell / 2, 0);
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Form.Map, new object[] { click });
+                Assert.Equal(2, window.Form.SelectedId);
+                Assert.Contains(All(window.Form), c => c is Label && c.Text.StartsWith("Миша 2" + Environment.NewLine));
                 window.Click("Дом");
-                Assert.Equal(1, window.Worm(1).House);
+                Assert.Equal(1, misha.House);
+                Assert.Equal(0, window.Worm(1).House);
             }
         }
 
@@ -142,13 +150,30 @@ namespace WormWorld.Tests
         }
 
         [Fact]
-        public void TreasuryProjectWithAnEmptyFundShowsTheError()
+        public void TreasuryProjectIsRefusedWithAnEmptyFundAndBuiltWithAFundedOne()
         {
             using (var window = new TestWindow())
             {
+                World world = window.Habitat.World;
                 window.Click("Развитие территории");
                 Assert.StartsWith("Ошибка: ", window.Form.Status.Text);
-                Assert.Equal(0, window.Habitat.World.DevelopmentLevel);
+                Assert.Equal(0, world.DevelopmentLevel);
+                lock (window.Habitat.Gate) { world.Bank -= 1000; world.PensionFund += 1000; }
+                window.Click("Развитие территории");
+                Assert.Equal(1, world.DevelopmentLevel);
+                Assert.Single(world.PublicProjects);
+            }
+        }
+
+        [Fact]
+        public void KomuskelPurchaseAndAPeaceSessionWithoutAPsychologist()
+        {
+            using (var window = new TestWindow())
+            {
+                window.Click("Купить К");
+                Assert.Equal(10, window.Worm(1).DefenseTokens);
+                window.Click("Сеанс мира");
+                Assert.Equal("Ошибка: Нужен житель-психолог.", window.Form.Status.Text);
             }
         }
 
