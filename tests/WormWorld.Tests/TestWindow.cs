@@ -33,7 +33,13 @@ namespace WormWorld.Tests
         {
             Control button = Find(Form, caption);
             Assert.NotNull(button);
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
+            Raise(button, "OnClick", EventArgs.Empty);
+        }
+
+        /// <summary>Calls a control's protected On… method, as a real mouse event would.</summary>
+        public static void Raise(Control control, string handler, EventArgs args)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
         }
 
         static Control Find(Control parent, string text)

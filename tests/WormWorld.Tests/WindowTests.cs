@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -91,7 +90,7 @@ namespace WormWorld.Tests
                 Worm misha = window.Worm(2);
                 int cell = window.Form.Map.Width / World.GridSize;
                 var click = new MouseEventArgs(MouseButtons.Left, 1, misha.X * cell + cell / 2, misha.Y * cell + cell / 2, 0);
-                typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window.Form.Map, new object[] { click });
+                TestWindow.Raise(window.Form.Map, "OnMouseDown", click);
                 Assert.Equal(2, window.Form.SelectedId);
                 Assert.Contains(All(window.Form), c => c is Label && c.Text.StartsWith("Миша 2" + Environment.NewLine));
                 window.Click("Дом");
