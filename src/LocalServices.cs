@@ -462,14 +462,16 @@ namespace WormWorld
             // cycle therefore never leaves the old loops running beside the new ones.
             int currentEpoch = Interlocked.Increment(ref epoch);
             Listen(peerListener, true);
+            UdpClient udp = null;
             try {
-                UdpClient udp = new UdpClient(AddressFamily.InterNetwork);
+                udp = new UdpClient(AddressFamily.InterNetwork);
                 // Address reuse lets several copies on one machine bind the shared discovery port.
                 udp.Client.ExclusiveAddressUse = false;
                 udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 udp.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
                 udp.EnableBroadcast = true; discovery = udp; StartDiscovery(udp, currentEpoch);
             } catch (SocketException) {
+                if (udp != null) udp.Close();
                 // Discovery is an optimisation; internet/manual pairing still works when UDP is blocked.
             }
             new Thread(() => {
