@@ -744,7 +744,7 @@ namespace WormWorld
                             candidate.Controller = worm.Name == "Aital" ? "agent" : "human";
                             candidate.Name = worm.Name == "Aital" ? "Aital" : "Kesha";
                             candidate.AgentName = worm.Name == "Aital" ? worm.AgentName : "";
-                            if (worm.Name == "Aital") { candidate.ApiEntitled = true; candidate.ApiLineageRootId = 3; candidate.GlobalLineageRoot = worm.GlobalLineageRoot; }
+                            if (worm.Name == "Aital") { candidate.ApiEntitled = true; candidate.ApiLineageRootId = worm.ApiLineageRootId; candidate.GlobalLineageRoot = worm.GlobalLineageRoot; }
                             break;
                         }
                 }
