@@ -169,8 +169,10 @@ namespace WormWorld.Tests
         {
             using (var window = new TestWindow())
             {
+                // Kesha is a worker in every new world; worm 1's role is drawn at random.
+                window.Click("Играть за Kesha");
                 window.Click("Купить К");
-                Assert.Equal(10, window.Worm(1).DefenseTokens);
+                Assert.Equal(10, window.Worm(4).DefenseTokens);
                 window.Click("Сеанс мира");
                 Assert.Equal("Ошибка: Нужен житель-психолог.", window.Form.Status.Text);
             }
