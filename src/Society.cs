@@ -20,7 +20,7 @@ namespace WormWorld
         public long ProtectionEvents;
         public long PeaceSessions;
         public double ConflictLevel;
-        public long KomuskelReserve = 1000000;
+        public long KomuskelReserve = KomuskelSupply;
         public long KomuskelCash = 1000000;
         public long MentalLastPaymentUtcTicks = DateTime.UtcNow.Ticks;
         public long DefenseLastPaymentUtcTicks = DateTime.UtcNow.Ticks;
@@ -75,8 +75,8 @@ namespace WormWorld
             var now = DateTime.UtcNow.Ticks;
             foreach (var worm in world.Worms)
             {
-                // Twenty days in ticks, at 10,000,000 ticks per second.
-                if (now - worm.BornUtcTicks >= 20L * 24L * 3600L * 10000000L)
+                // Twenty days in ticks.
+                if (now - worm.BornUtcTicks >= 20 * TimeSpan.TicksPerDay)
                 {
                     adults++;
                 }
@@ -90,17 +90,17 @@ namespace WormWorld
             var now = DateTime.UtcNow.Ticks;
             // Only whole days count, at most 30 per call. The marker advances by the days counted,
             // so partial days and days past 30 carry over to later calls.
-            var mentalDays = Math.Min(30L, Math.Max(0L, (now - MentalLastPaymentUtcTicks) / (24L * 3600L * 10000000L)));
+            var mentalDays = Math.Min(30L, Math.Max(0L, (now - MentalLastPaymentUtcTicks) / TimeSpan.TicksPerDay));
             if (mentalDays > 0)
             {
                 MentalDue = checked(MentalDue + mentalDays * MentalDailyBudget);
-                MentalLastPaymentUtcTicks += mentalDays * 24L * 3600L * 10000000L;
+                MentalLastPaymentUtcTicks += mentalDays * TimeSpan.TicksPerDay;
             }
-            var defenseDays = Math.Min(30L, Math.Max(0L, (now - DefenseLastPaymentUtcTicks) / (24L * 3600L * 10000000L)));
+            var defenseDays = Math.Min(30L, Math.Max(0L, (now - DefenseLastPaymentUtcTicks) / TimeSpan.TicksPerDay));
             if (defenseDays > 0)
             {
                 DefenseDue = checked(DefenseDue + defenseDays * DefenseDailyBudget);
-                DefenseLastPaymentUtcTicks += defenseDays * 24L * 3600L * 10000000L;
+                DefenseLastPaymentUtcTicks += defenseDays * TimeSpan.TicksPerDay;
             }
             var reserve = PensionReserve(world);
             // Mental pays only whole daily budgets, which keeps MentalDue a multiple of 38000 as
@@ -365,9 +365,9 @@ namespace WormWorld
         {
             // One minute of slack for clock differences when checking payment markers.
             var upperLimit = DateTime.UtcNow.AddMinutes(1).Ticks;
-            if (MentalBalance < 0 || MentalBalance > 1000000000
-                || DefenseBalance < 0 || DefenseBalance > 1000000000
-                || KomuskelCash < 1 || KomuskelCash > 1000000000
+            if (MentalBalance < 0 || MentalBalance > World.CurrencySupply
+                || DefenseBalance < 0 || DefenseBalance > World.CurrencySupply
+                || KomuskelCash < 1 || KomuskelCash > World.CurrencySupply
                 || KomuskelReserve < 1 || KomuskelReserve > KomuskelSupply
                 || DefenseHeldTokens < 0 || DefenseHeldTokens > KomuskelSupply
                 || MentalPaid < 0 || MentalDue < 0 || MentalDue % MentalDailyBudget != 0 || MentalSpending < 0 || MentalSpending > MentalPaid

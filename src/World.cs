@@ -40,7 +40,7 @@ namespace WormWorld
         public List<PublicProject> PublicProjects = new List<PublicProject>();
         public Society Society = new Society();
         public long ExchangeCash = 1000000;
-        public long TokenReserve = 1000000;
+        public long TokenReserve = TokenSupply;
         public List<double> PriceHistory = new List<double>();
         public long Ticks;
         public bool Running = true;
