@@ -189,8 +189,8 @@ namespace WormWorld
                     // Only Content-Length framing is supported. Without that header the length is
                     // 0 and any body is ignored.
                     if (headers.ContainsKey("Transfer-Encoding")) { Reply(stream, 400, Error("transfer_encoding_not_supported")); return; }
-                    int length = 0; string raw0;
-                    if (headers.TryGetValue("Content-Length", out raw0) && (!int.TryParse(raw0, out length) || length < 0)) {
+                    int length = 0; string lengthHeader;
+                    if (headers.TryGetValue("Content-Length", out lengthHeader) && (!int.TryParse(lengthHeader, out length) || length < 0)) {
                         Reply(stream, 400, Error("bad_content_length")); return;
                     }
                     // Any Origin header is refused so that browser pages cannot call the loopback

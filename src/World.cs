@@ -1255,8 +1255,8 @@ namespace WormWorld
             else if (normalized == "action")
             {
                 Worm worm = Find(ReadInt(args, "id", FirstId(), 0, int.MaxValue));
-                string name2 = ReadString(args, "action").ToLowerInvariant();
-                int action = Array.IndexOf(ActionNames, name2);
+                string actionName = ReadString(args, "action").ToLowerInvariant();
+                int action = Array.IndexOf(ActionNames, actionName);
                 if (action < 0) throw new ArgumentException("Действия: gather, rest, move, trade, reproduce, build_house, build_garden, buy_token, sell_token.");
                 worm.PreviousX = worm.X; worm.PreviousY = worm.Y;
                 Learn(worm, action, Perform(worm, action, true));
@@ -1480,9 +1480,9 @@ namespace WormWorld
             foreach (ChatMessage message in Messages)
                 messages.Add(new Dictionary<string, object>{{"id",message.Id},{"tick",message.Tick},{"speaker",message.Speaker},
                     {"language",message.Language},{"text",message.Text},{"worldId",message.WorldId},{"external",message.External},{"transport",message.Transport}});
-            var m = new Dictionary<string, object>();
-            m["version"]=Version; m["gridSize"]=GridSize; m["worldId"]=WorldId; m["count"]=Worms.Count; m["ticks"]=Ticks; m["running"]=Running;
-            m["speed"]=Speed; m["maxWorms"]=MaxWorms; m["bank"]=Bank; m["wormBalances"]=wormBalances;
+            var snapshot = new Dictionary<string, object>();
+            snapshot["version"]=Version; snapshot["gridSize"]=GridSize; snapshot["worldId"]=WorldId; snapshot["count"]=Worms.Count; snapshot["ticks"]=Ticks; snapshot["running"]=Running;
+            snapshot["speed"]=Speed; snapshot["maxWorms"]=MaxWorms; snapshot["bank"]=Bank; snapshot["wormBalances"]=wormBalances;
             long escrowMoney = 0, escrowTokens = 0, escrowDefense = 0; var migrations = new List<Dictionary<string, object>>();
             foreach (WorldMigrationOutbox item in MigrationOutbox)
             {
@@ -1494,28 +1494,28 @@ namespace WormWorld
             }
             // Includes outbox escrow, so this total matches the 1,000,000,000 that ValidateMoney
             // enforces.
-            m["total"]=Bank+ExchangeCash+PensionFund+MinistryBalance+Society.TotalMoney()+wormBalances+escrowMoney;
-            m["migrationProtocol"] = "worm-migration-v1"; m["migrations"] = migrations; m["pendingMigrations"] = MigrationOutbox.Count;
-            m["reservedPopulationSlots"] = UsedPopulationSlots(); m["migrationReceiptCount"] = MigrationReceipts.Count;
-            m["migrationsSent"] = MigrationsSent; m["migrationsReceived"] = MigrationsReceived;
-            m["escrowMoney"] = escrowMoney; m["escrowTokens"] = escrowTokens; m["escrowDefenseTokens"] = escrowDefense;
-            m["pensionFund"]=PensionFund; m["publicFund"]=PensionFund; m["totalTax"]=TaxCollected; m["taxCollected"]=TaxCollected;
-            m["taxRate"]=0.25; m["pensionsPaid"]=PensionsPaid; m["pensionPerDay"]=50; m["medicalTreatments"]=MedicalTreatments;
-            m["pensionReserve"]=PensionReserve(); m["developmentLevel"]=DevelopmentLevel; m["decorationLevel"]=DecorationLevel;
-            m["publicSpending"]=PublicSpending; m["tokenSupportSpent"]=TokenSupportSpent;
+            snapshot["total"]=Bank+ExchangeCash+PensionFund+MinistryBalance+Society.TotalMoney()+wormBalances+escrowMoney;
+            snapshot["migrationProtocol"] = "worm-migration-v1"; snapshot["migrations"] = migrations; snapshot["pendingMigrations"] = MigrationOutbox.Count;
+            snapshot["reservedPopulationSlots"] = UsedPopulationSlots(); snapshot["migrationReceiptCount"] = MigrationReceipts.Count;
+            snapshot["migrationsSent"] = MigrationsSent; snapshot["migrationsReceived"] = MigrationsReceived;
+            snapshot["escrowMoney"] = escrowMoney; snapshot["escrowTokens"] = escrowTokens; snapshot["escrowDefenseTokens"] = escrowDefense;
+            snapshot["pensionFund"]=PensionFund; snapshot["publicFund"]=PensionFund; snapshot["totalTax"]=TaxCollected; snapshot["taxCollected"]=TaxCollected;
+            snapshot["taxRate"]=0.25; snapshot["pensionsPaid"]=PensionsPaid; snapshot["pensionPerDay"]=50; snapshot["medicalTreatments"]=MedicalTreatments;
+            snapshot["pensionReserve"]=PensionReserve(); snapshot["developmentLevel"]=DevelopmentLevel; snapshot["decorationLevel"]=DecorationLevel;
+            snapshot["publicSpending"]=PublicSpending; snapshot["tokenSupportSpent"]=TokenSupportSpent;
             var projects=new List<Dictionary<string,object>>(); foreach(PublicProject project in PublicProjects) projects.Add(new Dictionary<string,object>{{"x",project.X},{"y",project.Y},{"kind",project.Kind}});
-            m["publicProjects"]=projects;
-            m["ministryBalance"]=MinistryBalance; m["ministryPaid"]=MinistryPaid; m["ministryDue"]=MinistryDue;
-            m["ministryDailyBudget"]=MinistryDailyBudget; m["ministrySpending"]=MinistrySpending; m["ministryLastPaymentUtcTicks"]=MinistryLastPaymentUtcTicks;
-            m["ministry"] = new Dictionary<string,object> { {"name","Министерство развития мира"},{"balance",MinistryBalance},{"dailyBudget",MinistryDailyBudget},{"due",MinistryDue},{"role","development, api, invited peers"} };
-            m["exchangeCash"]=ExchangeCash; m["tokenReserve"]=TokenReserve;
-            m["tokenSupply"]=TokenSupply; m["tokenPrice"]=TokenPrice; m["tokenSymbol"]="Ө"; m["heldTokens"]=heldTokens; m["houses"]=houses; m["gardens"]=gardens;
-            m["priceHistory"]=PriceHistory.ToArray(); m["actionNames"]=(string[])ActionNames.Clone(); m["currency"]="харчы";
-            m["births"]=Births; m["trades"]=Trades; m["litters"]=Litters; m["deaths"]=Deaths; m["generation"]=generation; m["learnedActions"]=learned;
-            m["worms"]=worms; m["foods"]=foods; m["events"]=events; m["messages"]=messages; m["chatMode"]="template";
-            m["peerObservations"]=PeerObservations; m["lastPeerWorldId"]=LastPeerWorldId;
-            foreach (KeyValuePair<string,object> social in Society.GetSnapshot(this)) m[social.Key]=social.Value;
-            return m;
+            snapshot["publicProjects"]=projects;
+            snapshot["ministryBalance"]=MinistryBalance; snapshot["ministryPaid"]=MinistryPaid; snapshot["ministryDue"]=MinistryDue;
+            snapshot["ministryDailyBudget"]=MinistryDailyBudget; snapshot["ministrySpending"]=MinistrySpending; snapshot["ministryLastPaymentUtcTicks"]=MinistryLastPaymentUtcTicks;
+            snapshot["ministry"] = new Dictionary<string,object> { {"name","Министерство развития мира"},{"balance",MinistryBalance},{"dailyBudget",MinistryDailyBudget},{"due",MinistryDue},{"role","development, api, invited peers"} };
+            snapshot["exchangeCash"]=ExchangeCash; snapshot["tokenReserve"]=TokenReserve;
+            snapshot["tokenSupply"]=TokenSupply; snapshot["tokenPrice"]=TokenPrice; snapshot["tokenSymbol"]="Ө"; snapshot["heldTokens"]=heldTokens; snapshot["houses"]=houses; snapshot["gardens"]=gardens;
+            snapshot["priceHistory"]=PriceHistory.ToArray(); snapshot["actionNames"]=(string[])ActionNames.Clone(); snapshot["currency"]="харчы";
+            snapshot["births"]=Births; snapshot["trades"]=Trades; snapshot["litters"]=Litters; snapshot["deaths"]=Deaths; snapshot["generation"]=generation; snapshot["learnedActions"]=learned;
+            snapshot["worms"]=worms; snapshot["foods"]=foods; snapshot["events"]=events; snapshot["messages"]=messages; snapshot["chatMode"]="template";
+            snapshot["peerObservations"]=PeerObservations; snapshot["lastPeerWorldId"]=LastPeerWorldId;
+            foreach (KeyValuePair<string,object> social in Society.GetSnapshot(this)) snapshot[social.Key]=social.Value;
+            return snapshot;
         }
 
         public string ExportJson()
@@ -1564,7 +1564,7 @@ namespace WormWorld
                 for (int x=0;x<GridSize;x++) if (Foods[y][x]<0 || Foods[y][x]>16) throw new InvalidOperationException("Некорректные ресурсы.");
             }
             var ids = new HashSet<int>(); var cells = new HashSet<int>(); var globalIds = new HashSet<string>(StringComparer.Ordinal);
-            int controlledBy=0, apiAgents=0, apiKesha=0;
+            int aitalCount=0, keshaCount=0;
             foreach (Worm w in Worms)
             {
                 // Every id must be unique and below NextId, and no two worms may share a cell (y ×
@@ -1591,13 +1591,12 @@ namespace WormWorld
                     double.IsNaN(w.Energy) || double.IsInfinity(w.Energy) || w.Energy<5 || w.Energy>100 || w.House<0 || w.House>3 || w.Garden<0 || w.Garden>3 ||
                     double.IsNaN(w.Hue) || double.IsInfinity(w.Hue) || w.Hue<0 || w.Hue>=1 || w.Q==null || w.Q.Length!=ActionNames.Length)
                     throw new InvalidOperationException("Некорректные свойства червячка.");
-                if (w.Controller=="human") controlledBy++;
-                if (w.Name=="Aital") apiAgents++;
-                if (w.Name=="Kesha") apiKesha++;
+                if (w.Name=="Aital") aitalCount++;
+                if (w.Name=="Kesha") keshaCount++;
                 foreach (double value in w.Q) if (double.IsNaN(value) || double.IsInfinity(value) || value<-5 || value>5) throw new InvalidOperationException("Некорректная политика обучения.");
             }
             // At most one worm may hold each avatar name.
-            if (apiAgents>1 || apiKesha>1) throw new InvalidOperationException("Дублирование имени местного аватара.");
+            if (aitalCount>1 || keshaCount>1) throw new InvalidOperationException("Дублирование имени местного аватара.");
             if (MigrationOutbox.Count + MigrationReceipts.Count > MaxMigrationRecords || MigrationsSent < 0 || MigrationsReceived < 0)
                 throw new InvalidOperationException("Некорректный журнал переселений.");
             var migrationKeys = new HashSet<string>(StringComparer.Ordinal);
@@ -1958,14 +1957,14 @@ namespace WormWorld
             noDefense.Tick(); noDefense.Validate();
             if (noDefense.Society.KomuskelReserve!=1000000) throw new Exception("После смерти Көмүскэл должен сохраниться в резерве.");
             FromJson(mental.ExportJson()).Validate();
-            // Совместимость со старыми сохранениями: без блока общества модель банка не меняется.
+            // Compatibility with older saves: without a society block the bank model stays the same.
             var legacy=new World();
-            var serializer2=new JavaScriptSerializer();
-            var legacyRaw=serializer2.Deserialize<Dictionary<string,object>>(legacy.ExportJson());
+            var serializer=new JavaScriptSerializer();
+            var legacyRaw=serializer.Deserialize<Dictionary<string,object>>(legacy.ExportJson());
             legacyRaw.Remove("Society");
             // The bank gets the society cash back, so FromJson can take it out again.
             legacyRaw["Bank"]=Convert.ToInt64(legacyRaw["Bank"],System.Globalization.CultureInfo.InvariantCulture)+legacy.Society.KomuskelCash;
-            FromJson(serializer2.Serialize(legacyRaw)).Validate();
+            FromJson(serializer.Serialize(legacyRaw)).Validate();
             var dualAvatars = new World();
             Worm aital = dualAvatars.Find(3), kesha = dualAvatars.Find(4);
             if (aital.Name != "Aital" || aital.Controller != "agent" || kesha.Name != "Kesha" || kesha.Controller != "human") throw new Exception("Нужны отдельные аватары Aital и Kesha.");
@@ -1982,9 +1981,9 @@ namespace WormWorld
             if (!daughter.ApiEntitled || daughter.ApiLineageRootId!=3 || daughter.Controller!="autonomous" || daughter.AgentName!="Claude") throw new Exception("Первое поколение Aital должно унаследовать API-права.");
             daughter.X=daughter.PreviousX=14; daughter.Y=daughter.PreviousY=12; daughter.Age=20; daughter.LastBirthTick=-180;
             daughter.Gender="female"; daughter.PartnerPreference="male";
-            int beforeAithTwo=apiWorld.Worms.Count;
+            int beforeSecondGeneration=apiWorld.Worms.Count;
             apiWorld.Command("spawn", new Dictionary<string,object>{{"parentId",daughter.Id}});
-            if (!apiWorld.Worms[beforeAithTwo].ApiEntitled || apiWorld.Worms[beforeAithTwo].ApiLineageRootId!=3) throw new Exception("API-права должны наследоваться во втором поколении.");
+            if (!apiWorld.Worms[beforeSecondGeneration].ApiEntitled || apiWorld.Worms[beforeSecondGeneration].ApiLineageRootId!=3) throw new Exception("API-права должны наследоваться во втором поколении.");
             apiWorld.Command("take_control", new Dictionary<string,object>{{"wormId",daughter.Id},{"agentName","Codex"}});
             if (daughter.Controller!="agent" || daughter.AgentName!="Codex") throw new Exception("ИИ должен получать управление правомочным потомком.");
             apiWorld.Command("agent_identity", new Dictionary<string,object>{{"wormId",daughter.Id},{"agentName","Unknown model"}});
