@@ -334,7 +334,6 @@ namespace WormWorld
                     Reply(stream, 404, Error("route_not_found"));
                 }
                 catch (ArgumentException) { SafeReply(stream, 400, Error("invalid_arguments")); }
-                catch (IOException) { SafeReply(stream, 500, Error("request_failed")); }
                 catch { SafeReply(stream, 500, Error("request_failed")); }
             }
         }
